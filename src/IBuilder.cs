@@ -6,6 +6,7 @@ namespace AVIMux
     /// <summary>
     /// Builderインターフェース
     /// </summary>
+    [ComImport]
     [Guid("B1580E0A-149D-4b50-A387-71FC99CC7DAA")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IBuilder

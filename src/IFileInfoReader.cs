@@ -6,6 +6,7 @@ namespace AVIMux
 	/// <summary>
 	/// メディアファイル情報取得インターフェース
 	/// </summary>
+	[ComImport]
 	[Guid("92189200-BFDC-4ecd-B6CC-2F8BD2DE162A")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface IFileInfoReader

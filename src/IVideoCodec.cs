@@ -6,6 +6,7 @@ namespace AVIMux
 	/// <summary>
 	/// 映像圧縮コーデック検証コンポーネントインターフェース
 	/// </summary>
+	[ComImport]
 	[Guid("759E7909-368C-41db-8360-6C7EF52442FF")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface IVideoCodec

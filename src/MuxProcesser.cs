@@ -244,9 +244,8 @@ namespace AVIMux
                 heaplist.Add(p.SrcStreams);
                 for (int i = 0; i < srclist.Count; ++i)
                 {
-                    // Each SrcStream is written at its own offset in one block. Casting the
-                    // pointer to int truncates it in a 64-bit process.
-                    Marshal.StructureToPtr(srclist[i], (IntPtr)((int)p.SrcStreams + i * ss_size), false);
+                    // Each SrcStream is written at its own offset in one block.
+                    Marshal.StructureToPtr(srclist[i], p.SrcStreams + i * ss_size, false);
                 }
 
                 p.DestFile = Marshal.StringToCoTaskMemUni(m_DestFile);
