@@ -16,7 +16,7 @@ namespace AVIMux.Tests
 				string[] lines = File.ReadAllLines(file);
 				Assert.Contains("String_Video=Video", lines);
 				Assert.Contains("Fmt_Volume=Volume: {0}%", lines);
-				Assert.Equal(11, lines.Length);
+				Assert.Equal(13, lines.Length);
 			}
 			finally
 			{
