@@ -16,6 +16,7 @@
 #include <cstring>
 #include <filesystem>
 #include <fstream>
+#include <memory>
 #include <mutex>
 #include <string>
 #include <thread>
@@ -232,7 +233,6 @@ static std::u16string Widen(const std::string& s)
 enum
 {
 	CanQuality = 0x01,
-	CanCrunch = 0x02,
 	CanKeyFrame = 0x04,
 	CanBFrame = 0x08,
 	CanWindow = 0x10,
@@ -720,23 +720,15 @@ class PcmReader
 public:
 	uint16_t m_Channels, m_Bits, m_BlockAlign;
 	uint32_t m_Rate;
+	uint64_t m_Frames;
 	float m_Volume;
 
 	PcmReader(const fs::path& file, const MediaStream& s, float volume)
 		: m_In(file, std::ios::binary), m_Data(s.data), m_Channels(Get16(s.format, 2)),
-		  m_Bits(Get16(s.format, 14)), m_BlockAlign(Get16(s.format, 12)), m_Rate(Get32(s.format, 4)), m_Volume(volume)
+		  m_Bits(Get16(s.format, 14)), m_BlockAlign(Get16(s.format, 12)), m_Rate(Get32(s.format, 4)),
+		  m_Frames(s.dataBytes / m_BlockAlign), m_Volume(volume)
 	{
 		m_Frame.resize(m_BlockAlign);
-	}
-
-	uint64_t Frames() const
-	{
-		uint64_t bytes = 0;
-		for (const DataRange& r : m_Data)
-		{
-			bytes += r.size;
-		}
-		return bytes / m_BlockAlign;
 	}
 
 	// Adds the next frame, scaled by the volume, to out; false past the end of the stream.
@@ -784,7 +776,7 @@ class Builder : public ComObject<IBuilder_, IID_IBuilder_>
 
 	std::ofstream m_Out;
 	fs::path m_VideoSource;
-	std::vector<PcmReader*> m_Readers;
+	std::vector<std::unique_ptr<PcmReader>> m_Readers;
 	uint64_t m_Frames = 0;
 
 	void Finish()
@@ -826,7 +818,7 @@ class Builder : public ComObject<IBuilder_, IID_IBuilder_>
 		for (; frame < m_Frames && !m_Cancel; ++frame)
 		{
 			std::fill(mix.begin(), mix.end(), 0.0f);
-			for (PcmReader* r : m_Readers)
+			for (auto& r : m_Readers)
 			{
 				r->AddFrame(mix);
 			}
@@ -887,15 +879,6 @@ class Builder : public ComObject<IBuilder_, IID_IBuilder_>
 		Finish();
 	}
 
-	void ClearReaders()
-	{
-		for (PcmReader* r : m_Readers)
-		{
-			delete r;
-		}
-		m_Readers.clear();
-	}
-
 public:
 	~Builder() override
 	{
@@ -904,7 +887,6 @@ public:
 		{
 			m_Thread.join();
 		}
-		ClearReaders();
 	}
 
 	uint32_t AVIMUX_CALL Init(const BuilderParam* param) override
@@ -917,7 +899,7 @@ public:
 		{
 			m_Thread.join();
 		}
-		ClearReaders();
+		m_Readers.clear();
 		m_VideoSource.clear();
 		m_Frames = 0;
 
@@ -953,12 +935,12 @@ public:
 					// Only PCM audio can be mixed here.
 					return E_FAIL_;
 				}
-				m_Readers.push_back(new PcmReader(file, s, ss.AudioVolume));
+				m_Readers.emplace_back(new PcmReader(file, s, ss.AudioVolume));
 			}
 		}
 		if (!m_VideoSource.empty())
 		{
-			ClearReaders();
+			m_Readers.clear();
 		}
 		else if (m_Readers.empty())
 		{
@@ -970,16 +952,16 @@ public:
 		}
 		else
 		{
-			for (PcmReader* r : m_Readers)
+			for (auto& r : m_Readers)
 			{
-				m_Frames = std::max(m_Frames, r->Frames());
+				m_Frames = std::max(m_Frames, r->m_Frames);
 			}
 		}
 
 		m_Out.open(fs::path(param->DestFile), std::ios::binary | std::ios::trunc);
 		if (!m_Out)
 		{
-			ClearReaders();
+			m_Readers.clear();
 			return E_FILENOTFOUND_;
 		}
 		m_Cancel = false;
