@@ -28,6 +28,11 @@ namespace AVIMux
 
 		private DispatcherTimer m_Timer;
 
+		/// <summary>
+		/// True once the build in progress has been cancelled.
+		/// </summary>
+		private bool m_Canceled;
+
 		private SoundPlayer m_Player;
 
 		/// <summary>
@@ -366,6 +371,7 @@ namespace AVIMux
 				MessageBox.Show(this, errmsg, ConstString.AppName);
 				return;
 			}
+			m_Canceled = false;
 			ProgressBar_Build.Value = 0;
 			TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Normal;
 			m_Timer = new DispatcherTimer();
@@ -388,14 +394,19 @@ namespace AVIMux
 			m_Timer.Stop();
 			m_Timer = null;
 			m_Processer.Fin();
-			ProgressBar_Build.Value = 1;
 			TaskbarItemInfo.ProgressState = TaskbarItemProgressState.None;
 			UpdateButtons();
+			if (m_Canceled)
+			{
+				return;
+			}
+			ProgressBar_Build.Value = 1;
 			MessageBox.Show(this, Res.Str("Msg_BuildDone"), ConstString.AppName);
 		}
 
 		private void Button_Cancel_Click(object sender, RoutedEventArgs e)
 		{
+			m_Canceled = true;
 			m_Processer.Cancel();
 		}
 
