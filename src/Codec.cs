@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Runtime.InteropServices;
 using Common.Utility;
@@ -718,7 +719,7 @@ namespace AVIMux
 						double d;
 						if (int.TryParse(param[1], out v))
 							m_Items[i].KeyFrameRate = v;
-						if (double.TryParse(param[2], out d))
+						if (double.TryParse(param[2], NumberStyles.Float, CultureInfo.InvariantCulture, out d))
 							m_Items[i].Quality = d;
 						if (int.TryParse(param[3], out v))
 							m_Items[i].PFrames = v;
@@ -746,7 +747,7 @@ namespace AVIMux
 				sb.Append(BytesToStr(Encoding.UTF8.GetBytes(
 					data + "," +
 					m_Items[i].KeyFrameRate.ToString() + "," +
-					m_Items[i].Quality.ToString() + "," +
+					m_Items[i].Quality.ToString(CultureInfo.InvariantCulture) + "," +
 					m_Items[i].PFrames.ToString() + "," +
 					m_Items[i].WindowSize.ToString()
 				)));

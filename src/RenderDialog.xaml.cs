@@ -65,10 +65,15 @@ namespace AVIMux
 					System.Threading.Thread.Sleep(1);
 				}
 			}
-			// Cancel must come before Fin.
+			else
+			{
+				m_DestFile = "";
+			}
+			// Cancel must come before Fin. A cancelled render is partial, so its path is dropped.
 			if (m_Canceled)
 			{
 				m_Processer.Cancel();
+				m_DestFile = "";
 			}
 			m_Processer.Fin();
 

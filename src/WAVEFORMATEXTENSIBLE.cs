@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace AVIMux
 {
     /// <summary>
-    /// Explicit layout lets the three 16-bit fields at offset 28 share storage, so only one of them
+    /// Explicit layout lets the three 16-bit fields at offset 18 share storage, so only one of them
     /// holds a value at a time.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Pack = 4)]
@@ -16,17 +16,17 @@ namespace AVIMux
         /// </summary>
         [FieldOffset(0)]
         WAVEFORMATEX Format;
-        [FieldOffset(28)]
+        [FieldOffset(18)]
         ushort wValidBitsPerSample;
-        [FieldOffset(28)]
+        [FieldOffset(18)]
         ushort wSamplesPerBlock;
-        [FieldOffset(28)]
+        [FieldOffset(18)]
         ushort wReserved;
 
-        [FieldOffset(30)]
+        [FieldOffset(20)]
         uint dwChannelMask;
 
-        [FieldOffset(34)]
+        [FieldOffset(24)]
         Guid SubFormat;
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
 using Xunit;
 
 namespace AVIMux.Tests
@@ -91,6 +94,21 @@ namespace AVIMux.Tests
 			Assert.Equal(3, back.PFrames);
 			Assert.Equal(7, back.WindowSize);
 			Assert.Equal(0, loaded.Items[1].KeyFrameRate);
+
+			// A culture whose decimal separator is a comma reads back the same quality.
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				loaded = new VideoCodecList();
+				loaded.Load(saved.Save());
+				Assert.Equal(62.5, loaded.Items[0].Quality);
+				Assert.Equal(7, loaded.Items[0].WindowSize);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
@@ -175,6 +193,16 @@ namespace AVIMux.Tests
 			Assert.Equal(3, loaded.Items[0].FindLastFormat());
 			Assert.Null(loaded.Items[1].LastFormat);
 			Assert.Equal(1, loaded.Items[2].FindLastFormat());
+		}
+
+		[Fact]
+		public void ExtensibleFormatFollowsTheEighteenByteHeader()
+		{
+			Type t = typeof(WAVEFORMATEXTENSIBLE);
+			Assert.Equal(18, (int)Marshal.OffsetOf(t, "wValidBitsPerSample"));
+			Assert.Equal(20, (int)Marshal.OffsetOf(t, "dwChannelMask"));
+			Assert.Equal(24, (int)Marshal.OffsetOf(t, "SubFormat"));
+			Assert.Equal(40, Marshal.SizeOf(t));
 		}
 	}
 }

@@ -611,7 +611,7 @@ namespace Common.Windows
           // Out-of-range or unparsable text returns null, so Value keeps its last accepted value
           // while the typed text stays.
           if (lvalue >= numinput.Minimum && lvalue <= numinput.Maximum)
-            return lvalue;
+            return (double)lvalue;
         }
       }
       else

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 
 namespace Common.Windows
@@ -46,10 +47,10 @@ namespace Common.Windows
             try
             {
                 SetBounds(window, new Rect(
-                    double.Parse(strarr[0]),
-                    double.Parse(strarr[1]),
-                    double.Parse(strarr[2]),
-                    double.Parse(strarr[3])));
+                    double.Parse(strarr[0], CultureInfo.InvariantCulture),
+                    double.Parse(strarr[1], CultureInfo.InvariantCulture),
+                    double.Parse(strarr[2], CultureInfo.InvariantCulture),
+                    double.Parse(strarr[3], CultureInfo.InvariantCulture)));
                 return true;
             }
             catch
@@ -109,9 +110,10 @@ namespace Common.Windows
         public static string GetBoundsStr(Window window)
         {
             Rect rc = GetBounds(window);
-            // Numbers use the current culture, the same culture double.Parse reads them back with,
-            // e.g. "100,50,800,600".
-            return string.Format("{0},{1},{2},{3}", rc.X, rc.Y, rc.Width, rc.Height);
+            // Numbers use the invariant culture, the same culture double.Parse reads them back with,
+            // e.g. "100,50,800.5,600".
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}",
+                rc.X, rc.Y, rc.Width, rc.Height);
         }
 
 
@@ -138,8 +140,8 @@ namespace Common.Windows
             {
                 // Width is assigned before Height is parsed, so a bad second value leaves the new
                 // Width in place and still returns false.
-                window.Width = double.Parse(strarr[0]);
-                window.Height = double.Parse(strarr[1]);
+                window.Width = double.Parse(strarr[0], CultureInfo.InvariantCulture);
+                window.Height = double.Parse(strarr[1], CultureInfo.InvariantCulture);
                 return true;
             }
             catch
@@ -172,7 +174,8 @@ namespace Common.Windows
         {
             // ActualWidth/ActualHeight are read even when maximized, unlike GetBoundsStr, so this
             // saves the maximized size.
-            return string.Format("{0},{1}", window.ActualWidth, window.ActualHeight);
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1}",
+                window.ActualWidth, window.ActualHeight);
         }
 
 
@@ -208,7 +211,8 @@ namespace Common.Windows
             {
                 // Both values are parsed before the point is built, so a bad value leaves the
                 // position unchanged.
-                SetPosition(window, new Point(double.Parse(strarr[0]), double.Parse(strarr[1])));
+                SetPosition(window, new Point(double.Parse(strarr[0], CultureInfo.InvariantCulture),
+                    double.Parse(strarr[1], CultureInfo.InvariantCulture)));
                 return true;
             }
             catch
@@ -226,7 +230,7 @@ namespace Common.Windows
         {
             // Goes through GetBounds, so a maximized window reports its restore position.
             Rect rc = GetBounds(window);
-            return string.Format("{0},{1}", rc.X, rc.Y);
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1}", rc.X, rc.Y);
         }
     }
 }
