@@ -38,6 +38,6 @@ namespace AVIMux
 		/// DriverID is pointer-sized, so it is passed as nint to match the native handle width.
 		/// </summary>
 		[DllImport(AVIMuxCoreLib, EntryPoint = "AudioCodec_Create")]
-		static public extern bool AudioCodec_Create(nint DiverID, out IAudioCodec obj);
+		static public extern bool AudioCodec_Create(nint DriverID, out IAudioCodec obj);
 	}
 }

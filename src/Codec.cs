@@ -627,7 +627,7 @@ namespace AVIMux
 	public class VideoCodecList : CodecList
 	{
 		private VideoCodec[] m_Items;
-		private VideoCodec[] m_Items2;
+		private VideoCodec[] m_Decoders;
 
 		public VideoCodec[] Items
 		{
@@ -645,7 +645,7 @@ namespace AVIMux
 				try
 				{
 					List<VideoCodec> items = new List<VideoCodec>();
-					List<VideoCodec> items2 = new List<VideoCodec>();
+					List<VideoCodec> decoders = new List<VideoCodec>();
 					VCM_Desc desc = new VCM_Desc();
 					// Codecs that cannot compress are kept out of Items but are still used to look
 					// up names for existing streams.
@@ -654,11 +654,11 @@ namespace AVIMux
 						if (desc.CanCompress)
 							items.Add(new VideoCodec(desc.fcc, Marshal.PtrToStringUni(desc.FriendlyName)));
 						else
-							items2.Add(new VideoCodec(desc.fcc, Marshal.PtrToStringUni(desc.FriendlyName)));
+							decoders.Add(new VideoCodec(desc.fcc, Marshal.PtrToStringUni(desc.FriendlyName)));
 					}
 					items.Sort();
 					m_Items = items.ToArray();
-					m_Items2 = items2.ToArray();
+					m_Decoders = decoders.ToArray();
 					return;
 				}
 				finally
@@ -668,7 +668,7 @@ namespace AVIMux
 				}
 			}
 			m_Items = new VideoCodec[0];
-			m_Items2 = new VideoCodec[0];
+			m_Decoders = new VideoCodec[0];
 		}
 
 		public string ResolveDisplayName(uint handler_fcc)
@@ -678,10 +678,10 @@ namespace AVIMux
 				if (m_Items[i].FCC == handler_fcc)
 					return m_Items[i].FriendlyName;
 			}
-			for (int i = 0; i < m_Items2.Length; i++)
+			for (int i = 0; i < m_Decoders.Length; i++)
 			{
-				if (m_Items2[i].FCC == handler_fcc)
-					return m_Items2[i].FriendlyName;
+				if (m_Decoders[i].FCC == handler_fcc)
+					return m_Decoders[i].FriendlyName;
 			}
 			return "";
 		}
@@ -693,25 +693,25 @@ namespace AVIMux
 		/// </summary>
 		public void Load(string data)
 		{
-			Dictionary<uint, string> a = new Dictionary<uint, string>();
+			Dictionary<uint, string> saved = new Dictionary<uint, string>();
 			foreach (string s in data.Split(','))
 			{
 				string[] ss = s.Split('=');
 				uint i;
 				if (ss.Length == 2 && UInt32.TryParse(ss[0], out i))
 				{
-					if (a.ContainsKey(i))
-						a[i] = ss[1];
+					if (saved.ContainsKey(i))
+						saved[i] = ss[1];
 					else
-						a.Add(i, ss[1]);
+						saved.Add(i, ss[1]);
 				}
 			}
 
 			for(int i = 0; i<m_Items.Length; i++)
 			{
-				if (a.ContainsKey(m_Items[i].FCC))
+				if (saved.ContainsKey(m_Items[i].FCC))
 				{
-					string[] param = Encoding.UTF8.GetString(StrToBytes(a[m_Items[i].FCC])).Split(',');
+					string[] param = Encoding.UTF8.GetString(StrToBytes(saved[m_Items[i].FCC])).Split(',');
 					if (param.Length == 5)
 					{
 						m_Items[i].Data = StrToBytes(param[0]);
@@ -849,7 +849,7 @@ namespace AVIMux
 
 		public void Load(string data)
 		{
-			Dictionary<string, byte[]> a = new Dictionary<string, byte[]>();
+			Dictionary<string, byte[]> saved = new Dictionary<string, byte[]>();
 			foreach (string s in data.Split(','))
 			{
 				string[] ss = s.Split('=');
@@ -858,18 +858,18 @@ namespace AVIMux
 					// Keys are hex-encoded friendly names, so names that contain ',' or '='
 					// survive the round trip.
 					string name = Encoding.UTF8.GetString(StrToBytes(ss[0]));
-					if (a.ContainsKey(name))
-						a[name] = StrToBytes(ss[1]);
+					if (saved.ContainsKey(name))
+						saved[name] = StrToBytes(ss[1]);
 					else
-						a.Add(name, StrToBytes(ss[1]));
+						saved.Add(name, StrToBytes(ss[1]));
 				}
 			}
 
 			for (int i = 0; i < m_Items.Length; i++)
 			{
-				if (a.ContainsKey(m_Items[i].FriendlyName))
+				if (saved.ContainsKey(m_Items[i].FriendlyName))
 				{
-					m_Items[i].LastFormat = a[m_Items[i].FriendlyName];
+					m_Items[i].LastFormat = saved[m_Items[i].FriendlyName];
 				}
 			}
 		}

@@ -192,7 +192,7 @@ namespace AVIMux
             {
                 int videostreamcount = 0;
                 int audiostreamcount = 0;
-                bool volumeeditted = false;
+                bool volumeedited = false;
                 int pointer_size = Marshal.SizeOf(typeof(IntPtr));
                 BuilderParam p = new BuilderParam();
                 // The native side gets an array of SrcFileCount pointers to UTF-16 file names. The
@@ -231,7 +231,7 @@ namespace AVIMux
                             // has to be re-encoded.
                             if (ss.AudioVolume != (float)1)
                             {
-                                volumeeditted = true;
+                                volumeedited = true;
                             }
                         }
                         srclist.Add(ss);
@@ -275,7 +275,7 @@ namespace AVIMux
                     errmsg = Common.Utility.Res.Str("Msg_NeedAudioCodec");
                     return false;
                 }
-                else if (bp.AudioFormat == null && audiostreamcount == 1 && volumeeditted)
+                else if (bp.AudioFormat == null && audiostreamcount == 1 && volumeedited)
                 {
                     errmsg = Common.Utility.Res.Str("Msg_NeedAudioCodecWhenUseEffect");
                     return false;

@@ -46,9 +46,9 @@ namespace AVIMux
 
 		private void ProcessBuild()
 		{
-			string destFile;
+			string errmsg;
 			// Build also fills m_DestFile, which DoneBuild later tests.
-			if (m_Processer.Build(m_Stream, out destFile, out m_DestFile))
+			if (m_Processer.Build(m_Stream, out errmsg, out m_DestFile))
 			{
 				for (;;)
 				{
