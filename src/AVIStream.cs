@@ -78,10 +78,10 @@ namespace AVIMux
         /// </summary>
         public string GetLengthStr()
         {
-            long hours = m_Length / 36000000000L;
-            long rest = m_Length - hours * 36000000000L;
-            long minutes = rest / 600000000L;
-            long seconds = (rest - minutes * 600000000L) / 10000000L;
+            long hours = m_Length / TimeSpan.TicksPerHour;
+            long rest = m_Length - hours * TimeSpan.TicksPerHour;
+            long minutes = rest / TimeSpan.TicksPerMinute;
+            long seconds = (rest - minutes * TimeSpan.TicksPerMinute) / TimeSpan.TicksPerSecond;
             return string.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
         }
     }

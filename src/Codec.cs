@@ -91,9 +91,8 @@ namespace AVIMux
 		{
 			get
 			{
-				// Capability bits come from GetDefaultParam: 1 is quality, 4 key frames, 8
-				// P-frames, 16 window size.
-				return (m_Capabilities & 4) != 0;
+				// Capability bits are the CompressionCaps flags that GetDefaultParam returns.
+				return (m_Capabilities & (int)CompressionCaps.CompressionCaps_CanKeyFrame) != 0;
 			}
 		}
 
@@ -101,7 +100,7 @@ namespace AVIMux
 		{
 			get
 			{
-				return (m_Capabilities & 1) != 0;
+				return (m_Capabilities & (int)CompressionCaps.CompressionCaps_CanQuality) != 0;
 			}
 		}
 
@@ -109,7 +108,7 @@ namespace AVIMux
 		{
 			get
 			{
-				return (m_Capabilities & 8) != 0;
+				return (m_Capabilities & (int)CompressionCaps.CompressionCaps_CanBFrame) != 0;
 			}
 		}
 
@@ -117,7 +116,7 @@ namespace AVIMux
 		{
 			get
 			{
-				return (m_Capabilities & 16) != 0;
+				return (m_Capabilities & (int)CompressionCaps.CompressionCaps_CanWindow) != 0;
 			}
 		}
 
