@@ -35,9 +35,9 @@ namespace AVIMux
 		[DllImport(AVIMuxCoreLib, EntryPoint = "VideoCodec_Create", CharSet = CharSet.Unicode)]
 		static public extern bool VideoCodec_Create(uint fcc, out IVideoCodec obj);
 		/// <summary>
-		/// DriverID is pointer-sized, so it is passed as nint to match the native handle width.
+		/// DriverID is pointer-sized, so it is passed as IntPtr to match the native handle width.
 		/// </summary>
 		[DllImport(AVIMuxCoreLib, EntryPoint = "AudioCodec_Create")]
-		static public extern bool AudioCodec_Create(nint DriverID, out IAudioCodec obj);
+		static public extern bool AudioCodec_Create(IntPtr DriverID, out IAudioCodec obj);
 	}
 }

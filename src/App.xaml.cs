@@ -18,7 +18,7 @@ namespace AVIMux
 			{
 				Shutdown();
 				return;
-			};
+			}
 		}
 	}
 }

@@ -235,7 +235,7 @@ namespace AVIMux
 			return true;
 		}
 
-		public bool Config(nint wnd)
+		public bool Config(IntPtr wnd)
 		{
 			if (m_CodecObj != null)
 			{
@@ -243,7 +243,7 @@ namespace AVIMux
 				// settings.
 				if (m_Data != null && m_Data.Length > 0)
 				{
-					nint p = Marshal.AllocCoTaskMem(m_Data.Length);
+					IntPtr p = Marshal.AllocCoTaskMem(m_Data.Length);
 					try
 					{
 						Marshal.Copy(m_Data, 0, p, m_Data.Length);
@@ -262,7 +262,7 @@ namespace AVIMux
 				// buffer of that size and kept as Data.
 				if (m_CodecObj.GetState(IntPtr.Zero, out len) && len>0)
 				{
-					nint p = Marshal.AllocCoTaskMem(len);
+					IntPtr p = Marshal.AllocCoTaskMem(len);
 					try
 					{
 						m_CodecObj.GetState(p, out len);
@@ -322,12 +322,12 @@ namespace AVIMux
 			}
 		}
 
-		public AudioFormat(nint fmt, string TagName, string DisplayName)
+		public AudioFormat(IntPtr fmt, string TagName, string DisplayName)
 		{
 			short[] tmp = new short[1];
 			// Reads cbSize at offset 16 of the WAVEFORMATEX so that the extra bytes after the
 			// 18-byte header are copied too; cbSize 2 gives 20 bytes.
-			Marshal.Copy((IntPtr)((IntPtr)fmt + 16), tmp, 0, 1);
+			Marshal.Copy(fmt + 16, tmp, 0, 1);
 			m_Data = new byte[18 + (ushort)tmp[0]];
 			Marshal.Copy(fmt, m_Data, 0, m_Data.Length);
 			m_WaveFormat = (WAVEFORMATEX)Marshal.PtrToStructure(fmt, typeof(WAVEFORMATEX));
@@ -338,7 +338,7 @@ namespace AVIMux
 		{
 			// For a struct this size equals the marshalled layout, so Data holds no extra bytes.
 			int size = Marshal.SizeOf(fmt);
-			nint p = Marshal.AllocCoTaskMem(size);
+			IntPtr p = Marshal.AllocCoTaskMem(size);
 			try
 			{
 				Marshal.StructureToPtr(fmt, p, false);
@@ -391,11 +391,11 @@ namespace AVIMux
 
 	public class AudioCodec : Codec
 	{
-		private nint m_DriverID;
+		private IntPtr m_DriverID;
 		protected AudioFormat[] m_Formats;
 		private byte[] m_LastFormat;
 
-		public nint DriverID
+		public IntPtr DriverID
 		{
 			get
 			{
@@ -423,7 +423,7 @@ namespace AVIMux
 			}
 		}
 
-		public AudioCodec(nint DriverID, string FriendlyName) : base(FriendlyName)
+		public AudioCodec(IntPtr DriverID, string FriendlyName) : base(FriendlyName)
 		{
 			m_DriverID = DriverID;
 		}
@@ -547,7 +547,7 @@ namespace AVIMux
 					for (int k = 0; k < Hz.Length; k++)
 					{
 						fmt.nSamplesPerSec = Hz[k];
-						fmt.nAvgBytesPerSec = Hz[k] * (uint)fmt.nBlockAlign;
+						fmt.nAvgBytesPerSec = Hz[k] * fmt.nBlockAlign;
 						items.Add(new AudioFormat(fmt, "PCM", String.Format("{0} Hz, {1} bit, {2}", Hz[k], bits[j], channel_str[i])));
 					}
 				}

@@ -229,7 +229,7 @@ namespace AVIMux
                             ss.AudioVolume = ((AudioStream)stream).Volume;
                             // A volume of exactly 1 leaves the audio untouched. Any other value
                             // has to be re-encoded.
-                            if (ss.AudioVolume != (float)1)
+                            if (ss.AudioVolume != 1.0F)
                             {
                                 volumeedited = true;
                             }

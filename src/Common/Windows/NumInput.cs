@@ -735,7 +735,7 @@ namespace Common.Windows
       NumInput numinput = (NumInput)d;
       // This runs on any change of IsInteger, in either direction, and truncates toward zero. For
       // example, 3.7 becomes 3.0 and -3.7 becomes -3.0.
-      numinput.Value = (double)((long)numinput.Value);
+      numinput.Value = (long)numinput.Value;
     }
 
     //
