@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace AVIMux
 {
     /// <summary>
-    /// OutBuilderEの初期化パラメータ
+    /// IBuilder.Initの初期化パラメータ
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public struct BuilderParam
@@ -42,7 +42,7 @@ namespace AVIMux
         /// </summary>
         public uint VideoCodecDataLen;
         /// <summary>
-        /// ビデオ圧縮設定のバッファ(MMIOTDGETSTATE型、リセットされるので文法要注意)
+        /// ビデオ圧縮設定のバッファ(IVideoCodec.GetStateで取得したデータ、リセットされるので文法要注意)
         /// </summary>
         public IntPtr VideoCodecData;
         /// <summary>

@@ -1,7 +1,7 @@
 namespace AVIMux
 {
     /// <summary>
-    /// OutBuilderEの状態
+    /// IBuilderの状態
     /// </summary>
     public enum BuilderState : uint
     {
